@@ -19,6 +19,17 @@ namespace DFU_Example
         public string sectorCnt;
     }
 
+    enum INDEX // SDO object indexes of the drive's parameters
+    {
+        ADC_D_BKGND = 0x2100,
+        ADC_D_BKGND_Y = 0x2110,
+        ZADC_K_OFFSET = 0x2120,
+        GDARM_EPOCTRL_T = 0x2130,
+        ADC_D_OPTION = 0x2140,
+        ADC_K_POSZ = 0x2150,
+        APP_VERSION = 0x2160,
+    }
+
     class GlobalVar //전역변수 정의
     {
         /// <summary>

@@ -378,7 +378,7 @@ namespace SelsaVan
                 m_FrameUsb.sd.Index = SWAP16(Idx);
                 m_FrameUsb.sd.SubIndex = SubIdx;
 
-                m_FrameUsb.sd.DataInt32 = SWAPI32(Value);
+                m_FrameUsb.sd.DataInt16 = SWAPI16((Int16)Value);
 
                 return m_FrameUsb;
             }
@@ -401,7 +401,7 @@ namespace SelsaVan
                 m_FrameUsb.sd.NodeId = 0; //Node ID is not used.
                 m_FrameUsb.sd.Reserved = 0;
 
-                m_FrameUsb.sd.NumberofBytes = SWAP16((UInt16)(2));
+                m_FrameUsb.sd.NumberofBytes = SWAP16((UInt16)(4));
 
                 m_FrameUsb.sd.Index = SWAP16(Idx);
                 m_FrameUsb.sd.SubIndex = SubIdx;
@@ -409,6 +409,41 @@ namespace SelsaVan
                 m_FrameUsb.sd.DataInt32 = SWAPI32(Value);
 
                 return m_FrameUsb;
+            }
+        }
+
+
+        //写Sdo命令--字符数组
+        public unsafe FRAMEUSB WriteSdoArrByte(UInt16 Idx, Byte SubIdx, char[] Value)
+        {
+            lock (lockObj)
+            {
+                // The same write frame as WriteSdoByte's, with the character count as NumberofBytes.
+                FRAMEUSB m_FrameUsb = WriteSdoByte(Idx, SubIdx, 0);
+                m_FrameUsb.sd.NumberofBytes = SWAP16((UInt16)(Value.Length));
+
+                // One byte a character; sd.Data holds at most 40 of them.
+                for (int i = 0; i < Value.Length && i < 40; i++)
+                {
+                    m_FrameUsb.sd.Data[i] = (byte)Value[i];
+                }
+
+                return m_FrameUsb;
+            }
+        }
+
+
+        //读Sdo应答--字符串
+        public unsafe string GetNameFromSdo(FRAMEUSB frm, UInt16 szData)
+        {
+            lock (lockObj)
+            {
+                StringBuilder name = new StringBuilder();
+                for (int i = 0; i < szData && i < 40; i++)
+                {
+                    name.Append((char)frm.sd.Data[i]);
+                }
+                return name.ToString();
             }
         }
     }

@@ -2,6 +2,41 @@ using System;
 using System.Runtime.InteropServices;
 namespace SelsaVan
 {
+    public class UsbCmd
+    {
+        public enum E_FSUSB_CMD
+        {
+            E_FSUSB_CMD_SDO = 0x01, // Report ID of SDO frames
+        }
+    }
+
+    public class CO
+    {
+        public enum E_SDO_FUNCODE
+        {
+            E_SDO_FUNCODE_UPSDO = 0x2B, // Modbus encapsulated interface transport; 0xAB is its exception reply
+        }
+        public enum E_SDO_MEITYPE
+        {
+            E_SDO_MEITYPE_UPLOAD = 0x0D, // Modbus MEI type for CANopen general reference
+        }
+    }
+
+    /// <summary>
+    /// One 65-byte HID report: CmdUsb is the report ID, and sd and tcData are two views of the
+    /// 64 bytes after it, overlapping as SDOREADWRITE's Data* views do.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit, Pack = 1)]
+    public struct FRAMEUSB
+    {
+        [FieldOffset(0)]
+        public byte CmdUsb;
+        [FieldOffset(1)]
+        public SDOREADWRITE sd;
+        [FieldOffset(1)]
+        public TRACECONFIGURATIONDATA tcData;
+    };
+
     /// <summary>
     /// Each field sits at a fixed byte offset and Pack = 1 adds no padding, so the struct is
     /// exactly 52 bytes (a 12-byte header plus 40 data bytes). Index at offset 5 is unaligned.
