@@ -7,6 +7,7 @@
  * takes one 65-byte output report laid out as FRAMEUSB (report ID, then the Modbus 0x2B SDO block
  * with big-endian fields) and prepares one reply for the next ReadFile. It keeps a table of
  * entries keyed by Index and SubIndex, up to 40 data bytes each, that starts empty.
+ * While the environment variable WINHID_UNPLUGGED is set, only the keyboard is listed.
  *
  * Build: gcc -shared -fPIC -o stubs/libwinhid.so stubs/winhid.c
  */
@@ -103,7 +104,7 @@ void *SetupDiGetClassDevs(const GUID *guid, void *enumerator, void *parent, int3
     if (memcmp(guid, &hid_guid, sizeof(GUID)) != 0)
         return INVALID_HANDLE_VALUE;
     set = malloc(sizeof(int));
-    *set = INTERFACE_COUNT;
+    *set = getenv("WINHID_UNPLUGGED") ? DRIVE : INTERFACE_COUNT;
     return set;
 }
 

@@ -73,5 +73,21 @@ namespace DFU_Example.Tests
             Exception ex = Assert.Throws<Exception>(() => hid.Write(INDEX.ADC_K_POSZ, 0, 7));
             Assert.Equal("USB 통신 에러(연결안됨)", ex.Message);
         }
+
+        [Fact]
+        public void ReadWhileTheDriveIsUnpluggedIsACommunicationError()
+        {
+            hid.DisconnectHID();
+            Environment.SetEnvironmentVariable("WINHID_UNPLUGGED", "1");
+            try
+            {
+                Exception ex = Assert.Throws<Exception>(() => hid.Read(INDEX.ADC_D_BKGND, 0));
+                Assert.Equal("USB 통신 에러(연결안됨)", ex.Message);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("WINHID_UNPLUGGED", null);
+            }
+        }
     }
 }

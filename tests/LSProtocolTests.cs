@@ -43,6 +43,16 @@ namespace DFU_Example.Tests
         }
 
         [Fact]
+        public void DriveMoveGivesTheArgumentFrameThenTheCommandFrame()
+        {
+            FRAMEUSB[] frames = protocol.SendCmdDriveMov(3, 500);
+
+            Assert.Equal(2, frames.Length);
+            Assert.Equal(Report(protocol.WriteSdoWord(0x2701, 0, 500)), Report(frames[0]));
+            Assert.Equal(Report(protocol.WriteSdoWord(0x2700, 0, 3)), Report(frames[1]));
+        }
+
+        [Fact]
         public void TextGoesOutOneByteACharacterAndComesBack()
         {
             FRAMEUSB frame = protocol.WriteSdoArrByte(0x2100, 1, "12".ToCharArray());

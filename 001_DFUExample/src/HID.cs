@@ -54,9 +54,10 @@ namespace DFU_Example
             try
             {
                 object value = (Object)null;
-                // Blocks until a connection opens, retrying every 100 ms with no timeout, so Read
-                // never returns while the device stays away.
-                while (!IsConnected())
+                // Reconnects up to 10 times, 100 ms apart; if the device stays away, Read throws
+                // the same error as Write.
+                int retry = 0;
+                while (!IsConnected() && retry++ < 10)
                 {
                     DisconnectHID();
                     ConnectHID();
@@ -101,6 +102,10 @@ namespace DFU_Example
                     {//Error Response
                         ErrorCheck(frm.tcData.Control);
                     }
+                }
+                else
+                {
+                    throw new Exception("USB 통신 에러(연결안됨)");
                 }
                 // Stays null when the reply has any other function code, a nonzero ProtocolCtrl,
                 // or an error code ErrorCheck does not map.

@@ -548,7 +548,7 @@ namespace SelsaVan
 
 
                 // A zero handle means the registration failed.
-                if (deviceNotificationHandle.ToInt32() == IntPtr.Zero.ToInt32())
+                if (deviceNotificationHandle == IntPtr.Zero)
                 {
                     // SetLastError is set on the import, so Marshal.GetLastWin32Error gives the
                     // cause right after this false result.

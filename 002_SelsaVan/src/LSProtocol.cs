@@ -137,20 +137,22 @@ namespace SelsaVan
 
 
         /// <summary>
-        /// Calls WriteSdoWord for the argument (0x2701) before the command (0x2700). Both nested
-        /// calls re-enter lockObj on the same thread, so the pair is not interleaved with other
-        /// calls on this instance.
+        /// Returns the WriteSdoWord frames for the argument (0x2701) and then the command (0x2700),
+        /// to be sent in that order. Both nested calls re-enter lockObj on the same thread, so the
+        /// pair is not interleaved with other calls on this instance.
         /// </summary>
-        public void SendCmdDriveMov(UInt16 nCmd, UInt16 nArg)
+        public FRAMEUSB[] SendCmdDriveMov(UInt16 nCmd, UInt16 nArg)
         {
             lock (lockObj)
             {
 
                 //将正确的位置写入自定义地址，转换为大端
-                WriteSdoWord((UInt16)0x2701, 0x00, nArg);
+                FRAMEUSB argFrame = WriteSdoWord((UInt16)0x2701, 0x00, nArg);
 
                 //发送命令
-                WriteSdoWord((UInt16)0x2700, 0x00, nCmd);
+                FRAMEUSB cmdFrame = WriteSdoWord((UInt16)0x2700, 0x00, nCmd);
+
+                return new FRAMEUSB[] { argFrame, cmdFrame };
             }
         }
 
