@@ -53,7 +53,7 @@ namespace DFU_Example
         {
             try
             {
-                object value = (Object)null;
+                object value = null;
                 // Reconnects up to 10 times, 100 ms apart; if the device stays away, Read throws
                 // the same error as Write.
                 int retry = 0;
@@ -66,7 +66,7 @@ namespace DFU_Example
                 if (usb != null && usb.isOpenConnection())
                 {
                     FRAMEUSB frm = usb.ReadAndWriteToDevice(baseProtocol.ReadSdoDWord((ushort)pIdx, SubIdx));
-                    if (frm.tcData.FunCode == 0x2B)
+                    if (frm.tcData.FunCode == (byte)CO.E_SDO_FUNCODE.E_SDO_FUNCODE_UPSDO)
                     {//Read Response
                         ushort index = baseProtocol.SWAP16(frm.sd.Index);
                         ushort szData = baseProtocol.SWAP16(frm.sd.NumberofBytes);
@@ -150,10 +150,8 @@ namespace DFU_Example
                                 throw new Exception("정의되지 않은 Parameter Write");
                             }
                     }
-                    if (frm.tcData.FunCode == 0x2B)
+                    if (frm.tcData.FunCode == (byte)CO.E_SDO_FUNCODE.E_SDO_FUNCODE_UPSDO)
                     {//Write Response
-                        ushort index = baseProtocol.SWAP16(frm.sd.Index);
-                        ushort szData = baseProtocol.SWAP16(frm.sd.NumberofBytes);
                         if (frm.sd.ProtocolCtrl == 0)
                         {
                             return true;

@@ -373,8 +373,7 @@ namespace SelsaVan
             // old values. Returns true if at least one path was stored.
             Int32 bufferSize = 0;
             IntPtr detailDataBuffer = IntPtr.Zero;
-            IntPtr deviceInfoSet = (IntPtr)0;
-            Boolean result;
+            IntPtr deviceInfoSet = IntPtr.Zero;
             bool lastDevice = false;
             int memberIndex = 0;
             SP_DEVICE_INTERFACE_DATA deviceInterfaceData = new SP_DEVICE_INTERFACE_DATA();
@@ -417,7 +416,7 @@ namespace SelsaVan
                     }
 
                     // Query the device to determine the buffer size:
-                    result = SetupDiGetDeviceInterfaceDetail
+                    SetupDiGetDeviceInterfaceDetail
                        (deviceInfoSet,               // DeviceInfoSet
                        ref deviceInterfaceData,      // DeviceInterfaceData
                        IntPtr.Zero,                  // DeviceInterfaceDetailData
@@ -427,7 +426,7 @@ namespace SelsaVan
 
 
                     // Get a buffer to hold the device info data (DevicePath) in the next call to SetupDiGetDeviceInterfaceDetail.
-                    detailDataBuffer = Marshal.AllocHGlobal((int)bufferSize);
+                    detailDataBuffer = Marshal.AllocHGlobal(bufferSize);
 
                     // Set cbSize of the detail structure according to the platform's pointer size.
                     Marshal.WriteInt32(detailDataBuffer, (IntPtr.Size == 4) ? (4 + Marshal.SystemDefaultCharSize) : 8);
@@ -435,7 +434,7 @@ namespace SelsaVan
                     // Get the pathname from the device interface detail buffer. 
                     // The buffer is an SP_DEVICE_INTERFACE_DETAIL_DATA structure.
                     // Retrieve the information from the SP_DEVICE_INTERFACE_DETAIL_DATA.
-                    result = SetupDiGetDeviceInterfaceDetail
+                    SetupDiGetDeviceInterfaceDetail
                        (deviceInfoSet,              // DeviceInfoSet
                        ref deviceInterfaceData,     // DeviceInterfaceData
                        detailDataBuffer,                 // DeviceInterfaceDetailData
@@ -476,7 +475,7 @@ namespace SelsaVan
 
                 // The device information set is created and released within this call, on every
                 // exit path.
-                if (deviceInfoSet != (IntPtr)0)
+                if (deviceInfoSet != IntPtr.Zero)
                 {
                     // Clean up the device information set handle. 
                     SetupDiDestroyDeviceInfoList(deviceInfoSet);

@@ -37,7 +37,7 @@ namespace SelsaVan
                 m_FrameUsb.sd.NodeId = 0; //Node ID is not used.
                 m_FrameUsb.sd.Reserved = 0;
 
-                m_FrameUsb.sd.NumberofBytes = SWAP16((UInt16)(1));
+                m_FrameUsb.sd.NumberofBytes = SWAP16(1);
 
                 // Index is swapped like the other 16-bit fields, so 0x2701 is held as 0x0127; on a
                 // little-endian host its bytes go out high byte first.
@@ -67,7 +67,7 @@ namespace SelsaVan
                 m_FrameUsb.sd.NodeId = 0; //Node ID is not used.
                 m_FrameUsb.sd.Reserved = 0;
 
-                m_FrameUsb.sd.NumberofBytes = SWAP16((UInt16)(4));
+                m_FrameUsb.sd.NumberofBytes = SWAP16(4);
 
                 m_FrameUsb.sd.Index = SWAP16(Idx);
                 m_FrameUsb.sd.SubIndex = SubIdx;
@@ -94,7 +94,7 @@ namespace SelsaVan
                 m_FrameUsb.sd.NodeId = 0; //Node ID is not used.
                 m_FrameUsb.sd.Reserved = 0;
 
-                m_FrameUsb.sd.NumberofBytes = SWAP16((UInt16)(2));
+                m_FrameUsb.sd.NumberofBytes = SWAP16(2);
 
                 m_FrameUsb.sd.Index = SWAP16(Idx);
                 m_FrameUsb.sd.SubIndex = SubIdx;
@@ -124,7 +124,7 @@ namespace SelsaVan
 
                 // Len is not checked; any UInt16 is accepted and swapped, e.g. Len 6 is stored as
                 // 0x0600.
-                m_FrameUsb.sd.NumberofBytes = SWAP16((UInt16)(Len));
+                m_FrameUsb.sd.NumberofBytes = SWAP16(Len);
 
                 m_FrameUsb.sd.Index = SWAP16(Idx);
                 m_FrameUsb.sd.SubIndex = SubIdx;
@@ -147,10 +147,10 @@ namespace SelsaVan
             {
 
                 //将正确的位置写入自定义地址，转换为大端
-                FRAMEUSB argFrame = WriteSdoWord((UInt16)0x2701, 0x00, nArg);
+                FRAMEUSB argFrame = WriteSdoWord(0x2701, 0x00, nArg);
 
                 //发送命令
-                FRAMEUSB cmdFrame = WriteSdoWord((UInt16)0x2700, 0x00, nCmd);
+                FRAMEUSB cmdFrame = WriteSdoWord(0x2700, 0x00, nCmd);
 
                 return new FRAMEUSB[] { argFrame, cmdFrame };
             }
@@ -176,7 +176,7 @@ namespace SelsaVan
         {
             lock (lockObj)
             {
-                return ((UInt32)(((nValue & 0xFF) << 24) | ((nValue & 0xFF00) << 8) | ((nValue & 0xFF0000) >> 8) | ((nValue & 0xFF000000) >> 24)));
+                return (((nValue & 0xFF) << 24) | ((nValue & 0xFF00) << 8) | ((nValue & 0xFF0000) >> 8) | ((nValue & 0xFF000000) >> 24));
             }
         }
 
@@ -257,7 +257,7 @@ namespace SelsaVan
                 m_FrameUsb.sd.NodeId = 0; //Node ID is not used.
                 m_FrameUsb.sd.Reserved = 0;
 
-                m_FrameUsb.sd.NumberofBytes = SWAP16((UInt16)(1));
+                m_FrameUsb.sd.NumberofBytes = SWAP16(1);
 
                 m_FrameUsb.sd.Index = SWAP16(Idx);
                 m_FrameUsb.sd.SubIndex = SubIdx;
@@ -286,7 +286,7 @@ namespace SelsaVan
                 m_FrameUsb.sd.NodeId = 0; //Node ID is not used.
                 m_FrameUsb.sd.Reserved = 0;
 
-                m_FrameUsb.sd.NumberofBytes = SWAP16((UInt16)(4));
+                m_FrameUsb.sd.NumberofBytes = SWAP16(4);
 
                 m_FrameUsb.sd.Index = SWAP16(Idx);
                 m_FrameUsb.sd.SubIndex = SubIdx;
@@ -316,7 +316,7 @@ namespace SelsaVan
                 m_FrameUsb.sd.NodeId = 0; //Node ID is not used.
                 m_FrameUsb.sd.Reserved = 0;
 
-                m_FrameUsb.sd.NumberofBytes = SWAP16((UInt16)(4));
+                m_FrameUsb.sd.NumberofBytes = SWAP16(4);
 
                 m_FrameUsb.sd.Index = SWAP16(Idx);
                 m_FrameUsb.sd.SubIndex = SubIdx;
@@ -345,7 +345,7 @@ namespace SelsaVan
                 m_FrameUsb.sd.NodeId = 0; //Node ID is not used.
                 m_FrameUsb.sd.Reserved = 0;
 
-                m_FrameUsb.sd.NumberofBytes = SWAP16((UInt16)(2));
+                m_FrameUsb.sd.NumberofBytes = SWAP16(2);
 
                 m_FrameUsb.sd.Index = SWAP16(Idx);
                 m_FrameUsb.sd.SubIndex = SubIdx;
@@ -375,7 +375,7 @@ namespace SelsaVan
                 m_FrameUsb.sd.NodeId = 0; //Node ID is not used.
                 m_FrameUsb.sd.Reserved = 0;
 
-                m_FrameUsb.sd.NumberofBytes = SWAP16((UInt16)(2));
+                m_FrameUsb.sd.NumberofBytes = SWAP16(2);
 
                 m_FrameUsb.sd.Index = SWAP16(Idx);
                 m_FrameUsb.sd.SubIndex = SubIdx;
@@ -403,7 +403,7 @@ namespace SelsaVan
                 m_FrameUsb.sd.NodeId = 0; //Node ID is not used.
                 m_FrameUsb.sd.Reserved = 0;
 
-                m_FrameUsb.sd.NumberofBytes = SWAP16((UInt16)(4));
+                m_FrameUsb.sd.NumberofBytes = SWAP16(4);
 
                 m_FrameUsb.sd.Index = SWAP16(Idx);
                 m_FrameUsb.sd.SubIndex = SubIdx;
@@ -422,7 +422,7 @@ namespace SelsaVan
             {
                 // The same write frame as WriteSdoByte's, with the character count as NumberofBytes.
                 FRAMEUSB m_FrameUsb = WriteSdoByte(Idx, SubIdx, 0);
-                m_FrameUsb.sd.NumberofBytes = SWAP16((UInt16)(Value.Length));
+                m_FrameUsb.sd.NumberofBytes = SWAP16((UInt16)Value.Length);
 
                 // One byte a character; sd.Data holds at most 40 of them.
                 for (int i = 0; i < Value.Length && i < 40; i++)
