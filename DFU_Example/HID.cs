@@ -9,7 +9,7 @@ namespace DFU_Example
     {
         private LSHid usb = new LSHid();
         private LSProtocol baseProtocol = new LSProtocol();
-        public object ob = new object();
+        public object lockObj = new object();
 
         //UI 시스템 Log 기록하기
         public event SystemLogWriteDel SystemLogWriteEvent;
@@ -179,7 +179,7 @@ namespace DFU_Example
         public bool IsConnected()
         {
             // Reports false after DisconnectHID, since usb is null then.
-            lock (ob)
+            lock (lockObj)
             {
                 if (usb == null)
                     return false;
